@@ -25,12 +25,12 @@ public class BcdWrapperTests
     }
 
     // SetNextBoot and SetDefaultBoot start bcdedit and don't wait for it.
-    static bool StoreChanges(string from, int milliseconds)
+    static bool StoreBecomes(Func<string, bool> wanted, int milliseconds)
     {
         var clock = Stopwatch.StartNew();
         while (clock.ElapsedMilliseconds < milliseconds)
         {
-            if (File.ReadAllText(Store) != from) return true;
+            if (wanted(File.ReadAllText(Store))) return true;
             Thread.Sleep(50);
         }
         return false;
@@ -59,24 +59,21 @@ public class BcdWrapperTests
     public void SetNextBoot_MarksEntry_AndSkipsInvalidIdentifier()
     {
         WriteStore(null);
-        var before = File.ReadAllText(Store);
         bcd.SetNextBoot(bcd.GetEntries()[1]);
-        Assert.True(StoreChanges(before, 10000));
+        Assert.True(StoreBecomes(store => store.Contains("bootsequence            " + Seven), 10000));
         Assert.True(bcd.GetEntries()[1].IsNextBoot);
 
-        before = File.ReadAllText(Store);
+        var before = File.ReadAllText(Store);
         bcd.SetNextBoot(new BcdEntry("{bad;id}", "Bad"));
-        Assert.False(StoreChanges(before, 2000));
+        Assert.False(StoreBecomes(store => store != before, 2000));
     }
 
     [Fact]
     public void SetDefaultBoot_ChangesDefault()
     {
         WriteStore(null);
-        var before = File.ReadAllText(Store);
         bcd.SetDefaultBoot(bcd.GetEntries()[1]);
-        Assert.True(StoreChanges(before, 10000));
-        Assert.Contains("default                 " + Seven, File.ReadAllText(Store));
+        Assert.True(StoreBecomes(store => store.Contains("default                 " + Seven), 10000));
         Assert.True(bcd.GetEntries()[1].IsNextBoot);
     }
 }
