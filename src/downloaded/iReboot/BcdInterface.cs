@@ -177,9 +177,9 @@ namespace NeoSmart.iReboot.BcdInterface
             clientProperties["secure"] = true;
             clientProperties["tokenImpersonationLevel"] = "identification";
 
-            var usRes = new IpcClientChannel(clientProperties, clientFormatterSinkProvider);
-            ChannelServices.RegisterChannel(usRes, true);
-            return usRes;
+            var channel = new IpcClientChannel(clientProperties, clientFormatterSinkProvider);
+            ChannelServices.RegisterChannel(channel, true);
+            return channel;
         }
 
         public static bool IsServiceRequired()
