@@ -167,11 +167,11 @@ namespace NeoSmart.iReboot.BcdInterface
 
         public static IpcClientChannel CreateClientChannel()
         {
-            var serverUuid = Guid.NewGuid();
+            var clientUuid = Guid.NewGuid();
             var clientFormatterSinkProvider = new BinaryClientFormatterSinkProvider();
             var clientProperties = new Hashtable();
-            clientProperties["name"] = "iReboot Client " + serverUuid.ToString("N");
-            clientProperties["portName"] = "iReboot " + serverUuid.ToString("N");
+            clientProperties["name"] = "iReboot Client " + clientUuid.ToString("N");
+            clientProperties["portName"] = "iReboot " + clientUuid.ToString("N");
             clientProperties["authorizedGroup"] = GetNameForSid(WellKnownSidType.LocalSystemSid);
             clientProperties["exclusiveAddressUse"] = false;
             clientProperties["secure"] = true;
