@@ -147,7 +147,7 @@ namespace NeoSmart.iReboot.BcdInterface
 
         public static IpcServerChannel CreateServerChannel()
         {
-            var myBinaryServerFormatterSinkProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
+            var serverFormatterSinkProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
             var properties = new Hashtable();
             properties["name"] = "iReboot Server";
             properties["portName"] = "iRebootd";
@@ -156,7 +156,7 @@ namespace NeoSmart.iReboot.BcdInterface
             properties["exclusiveAddressUse"] = true;
 
             var channel = new IpcServerChannel(properties,
-                myBinaryServerFormatterSinkProvider);
+                serverFormatterSinkProvider);
             ChannelServices.RegisterChannel(channel, true);
 
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(BcdWrapper), "BcdServices",
