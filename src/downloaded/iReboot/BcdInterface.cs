@@ -140,8 +140,8 @@ namespace NeoSmart.iReboot.BcdInterface
     {
         private static string GetNameForSid(WellKnownSidType wellKnownSidType)
         {
-            var sidType = new SecurityIdentifier(wellKnownSidType, null);
-            var account = (NTAccount)sidType.Translate(typeof(NTAccount));
+            var sid = new SecurityIdentifier(wellKnownSidType, null);
+            var account = (NTAccount)sid.Translate(typeof(NTAccount));
             return account.Value;
         }
 
