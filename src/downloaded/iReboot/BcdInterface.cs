@@ -82,15 +82,15 @@ namespace NeoSmart.iReboot.BcdInterface
             }
         }
 
-        private List<BcdEntry> Parse(string p)
+        private List<BcdEntry> Parse(string output)
         {
             List<BcdEntry> entries = new List<BcdEntry>();
 
             try
             {
                 string bootsequence = string.Empty; // default
-                Match seqmatch = Regex.Match(p, @"bootsequence\s+({.*})", RegexOptions.IgnoreCase); // bootsequence
-                Match defmatch = Regex.Match(p, @"default\s+({.*})", RegexOptions.IgnoreCase); // default
+                Match seqmatch = Regex.Match(output, @"bootsequence\s+({.*})", RegexOptions.IgnoreCase); // bootsequence
+                Match defmatch = Regex.Match(output, @"default\s+({.*})", RegexOptions.IgnoreCase); // default
                 if (seqmatch.Success)
                 {
                     bootsequence = seqmatch.Groups[1].Value;
@@ -103,7 +103,7 @@ namespace NeoSmart.iReboot.BcdInterface
                 Regex bcdRe = new Regex(@"identifier\s*([^\r]*)(?:(?:\r|\n)*.*?)*description\s*([^\r]*)");
 
                 //grab the default
-                Match m = bcdRe.Match(p);
+                Match m = bcdRe.Match(output);
                 m = m.NextMatch();
                 while (m.Success)
                 {
